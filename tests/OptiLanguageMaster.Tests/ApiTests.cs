@@ -152,6 +152,8 @@ public sealed class ApiTests : IClassFixture<HostFixture>
         var page = await GetJson("audit/jobs?targetLanguage=sv&pageSize=2&page=2");
         Assert.Equal((3, 1, false), (page.GetProperty("totalCount").GetInt32(), page.GetProperty("items").GetArrayLength(), page.GetProperty("hasNextPage").GetBoolean()));
         Assert.Equal(0, (await GetJson("audit/jobs?targetLanguage=de")).GetProperty("totalCount").GetInt32());
+        var corrected = await GetJson("audit/jobs?page=0&pageSize=250");
+        Assert.Equal((1, 20), (corrected.GetProperty("page").GetInt32(), corrected.GetProperty("pageSize").GetInt32()));
         await Send(HttpMethod.Delete, "audit/jobs", new { }, HttpStatusCode.NoContent);
         Assert.Equal(0, (await GetJson("audit/jobs")).GetProperty("totalCount").GetInt32());
     }
