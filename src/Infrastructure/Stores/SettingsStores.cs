@@ -49,14 +49,14 @@ public sealed class PostgresCredentialStore : ICredentialStore
         var providerId = r.GetString(0);
         var values = new Dictionary<string, string>(
             JsonSerializer.Deserialize<Dictionary<string, string>>(r.GetString(2)) ?? new(), StringComparer.OrdinalIgnoreCase);
-        var required = _catalog.GetById(providerId)?.CredentialFields.Where(f => f.IsRequired) ?? Enumerable.Empty<ProviderCredentialField>();
+        var provider = _catalog.GetById(providerId);
         return new ProviderCredentialRecord
         {
             ProviderId = providerId,
             IsEnabled = r.GetBoolean(1),
             Values = values,
-            IsConfigured = _catalog.GetById(providerId) is not null
-                           && required.All(f => !string.IsNullOrWhiteSpace(values.GetValueOrDefault(f.Key))),
+            IsConfigured = provider is not null
+                           && provider.CredentialFields.Where(f => f.IsRequired).All(f => !string.IsNullOrWhiteSpace(values.GetValueOrDefault(f.Key))),
             LastValidated = OlmDatabase.Time(r, 3),
             ValidationFailed = r.GetBoolean(4),
             ValidationError = OlmDatabase.Nullable<string>(r, 5),
