@@ -33,7 +33,7 @@ public static partial class TranslationServiceStandIn
         request.Headers.Authorization.ToString() == "ApiKey " + config["TranslationService:ApiKey"];
 
     /// <summary>A run of text outside tags that holds something besides white space.</summary>
-    [GeneratedRegex(@"(?<=^|>)(\s*)([^<>]*\S[^<>]*)")]
+    [GeneratedRegex(@"(?<=^|>)(\s*)([^<>]*[^<>\s][^<>]*)")]
     private static partial Regex TextNode();
 
     public sealed record TranslateRequest(string SourceLanguage, string TargetLanguage, string? Formality, List<TextItem> Texts);
