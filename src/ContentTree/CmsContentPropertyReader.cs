@@ -218,9 +218,10 @@ public sealed class CmsContentPropertyReader : IContentPropertyReader
             if (string.IsNullOrWhiteSpace(innerValue))
                 continue;
 
-            // Only a PropertyLongString containing both '<' and '>' is marked Html here; every
-            // other inner type, PropertyXhtmlString included, is emitted as Text.
-            var isRichText = innerTypeName.Equals("PropertyLongString", StringComparison.OrdinalIgnoreCase)
+            // As at the top level, PropertyXhtmlString is always Html, while PropertyLongString is
+            // Html only if it contains both '<' and '>'; every other inner type is emitted as Text.
+            var isRichText = innerTypeName.Equals("PropertyXhtmlString", StringComparison.OrdinalIgnoreCase)
+                             || innerTypeName.Equals("PropertyLongString", StringComparison.OrdinalIgnoreCase)
                              && (innerValue.Contains('<') && innerValue.Contains('>'));
 
             // Outer and inner names are joined with a dot: a block property Hero with an inner

@@ -98,6 +98,7 @@ public sealed class CredentialsController : ControllerBase
         }
 
         var secretKeys = provider.CredentialFields
+            .Concat(provider.ConfigurationFields)
             .Where(f => f.IsSecret)
             .Select(f => f.Key)
             .ToHashSet(StringComparer.OrdinalIgnoreCase);

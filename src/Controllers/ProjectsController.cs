@@ -229,6 +229,7 @@ public sealed class ProjectsController : ControllerBase
         var project = await _projectStore.GetAsync(id, ct);
         if (project is null) return NotFound();
         if (project.Status == "Completed") return Conflict(new { error = "Completed projects cannot be modified." });
+        if (!(await _projectStore.GetItemsAsync(id, ct)).Any(i => i.Id == itemId)) return NotFound();
 
         await _projectStore.RemoveItemAsync(itemId, ct);
 

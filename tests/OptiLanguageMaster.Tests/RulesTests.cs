@@ -76,7 +76,7 @@ public sealed class RulesTests
             ["Colors[2]"] = SegmentContentType.Text,
             ["Tags[1]"] = SegmentContentType.Text,
             ["Tags[2]"] = SegmentContentType.Text,
-            ["Hero.Body"] = SegmentContentType.Text,
+            ["Hero.Body"] = SegmentContentType.Html,
             ["Hero.Note"] = SegmentContentType.Html,
         }, units);
     }
