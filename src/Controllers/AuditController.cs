@@ -25,7 +25,7 @@ namespace OptiLanguageMaster.Cms.Controllers;
 ///
 /// POST   /api/optilanguagemaster/audit/jobs/{jobId}/items/{contentId}/invalidate-cache
 ///   Deletes the TM entry for the given item's ContentGuid so the next translation re-translates.
-///   Requires ContentGuid to have been recorded (Phase 6+ jobs only).
+///   Requires ContentGuid to have been recorded for the item.
 ///
 /// DELETE /api/optilanguagemaster/audit/languages/{language}/cache
 ///   Deletes all TM entries for the specified target language.
