@@ -161,7 +161,7 @@ public sealed class CmsContentTreeService : ITranslationContentTreeService
         // to -1.
         IReadOnlyDictionary<int, int> branchById = GetContentBranchIds(allCandidateIds.Distinct().ToList());
         int pageBranchId = branchById.TryGetValue(parentRef.ID, out var b) ? b : -1;
-        var branches = new List<TranslationTreeNode>();
+        var blocks = new List<TranslationTreeNode>();
 
         // `seenRefs` makes each block appear once per page. Content areas are walked before rich
         // text, so a block that is both in an area and embedded inline becomes a Direct,
@@ -175,11 +175,11 @@ public sealed class CmsContentTreeService : ITranslationContentTreeService
             if (!prop.IsLanguageSpecific)
                 continue;
 
-            foreach (var kv in area.Items)
+            foreach (var item in area.Items)
             {
-                if (!seenRefs.Add(kv.ContentLink.ID))
+                if (!seenRefs.Add(item.ContentLink.ID))
                     continue;
-                TryAddBlock(kv.ContentLink, parentRef, pageBranchId, branchById, false, sourceLanguage, BlockSource.Direct, branches);
+                TryAddBlock(item.ContentLink, parentRef, pageBranchId, branchById, false, sourceLanguage, BlockSource.Direct, blocks);
             }
         }
 
@@ -194,11 +194,11 @@ public sealed class CmsContentTreeService : ITranslationContentTreeService
             {
                 if (!seenRefs.Add(id))
                     continue;
-                TryAddBlock(new ContentReference(id), parentRef, pageBranchId, branchById, isInline: true, sourceLanguage, BlockSource.Direct, branches);
+                TryAddBlock(new ContentReference(id), parentRef, pageBranchId, branchById, isInline: true, sourceLanguage, BlockSource.Direct, blocks);
             }
         }
 
-        return Task.FromResult<IReadOnlyList<TranslationTreeNode>>(branches);
+        return Task.FromResult<IReadOnlyList<TranslationTreeNode>>(blocks);
     }
 
     public Task<IReadOnlyDictionary<ContentIdentifier, bool>> GetTranslationStatusAsync(
@@ -270,11 +270,11 @@ public sealed class CmsContentTreeService : ITranslationContentTreeService
         if (content is null || content is not ILocalizable)
             return;
 
-        int workBranchId = branchById.TryGetValue(blockRef.ID, out var b) ? b : -1;
+        int blockBranchId = branchById.TryGetValue(blockRef.ID, out var b) ? b : -1;
         // Inline blocks are never shared, whatever their branch. A content-area block is shared
         // only when its branch number is exactly 3. For example, path branch 3 gives SharedBlock,
         // while branch -1 (no path, failed query) gives Block.
-        bool isSharedBlock = !isInline && workBranchId == 3;
+        bool isSharedBlock = !isInline && blockBranchId == 3;
 
         var nodeType = isInline
             ? ContentNodeType.InlineBlock
@@ -318,7 +318,7 @@ public sealed class CmsContentTreeService : ITranslationContentTreeService
             var propertyInfo = content.GetType().GetProperty(prop.Name);
             var isNotTranslatable = propertyInfo?.GetCustomAttributes(typeof(Core.Attributes.NotTranslatableAttribute), true).Any() == true;
 
-            var metaLike = new ContentPropertyInfo
+            var contentPropertyInfo = new ContentPropertyInfo
             {
                 Name = prop.Name,
                 TypeName = typeName,
@@ -330,7 +330,7 @@ public sealed class CmsContentTreeService : ITranslationContentTreeService
                 Name = prop.Name,
                 DisplayName = prop.Name,
                 TypeName = typeName,
-                IsTranslatable = !isNotTranslatable && _propertyFilter.IsTranslatable(metaLike),
+                IsTranslatable = !isNotTranslatable && _propertyFilter.IsTranslatable(contentPropertyInfo),
                 CurrentValuePreview = TruncateForPreview(prop.Value?.ToString()),
             });
         }

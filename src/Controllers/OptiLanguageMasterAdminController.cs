@@ -30,13 +30,13 @@ public sealed class OptiLanguageMasterAdminController : Controller
         typeof(ContentReference).Assembly.GetName().Version?.Major >= 13;
 
     // CMS shell version for ClientResources URLs (e.g. "13.45.1")
-    private static readonly string _shellVer = GetShellVer();
+    private static readonly string _shellVersion = GetShellVersion();
 
     // Resource version = content hash prefix, computed once at startup.
     // Changes automatically every time the DLL is rebuilt, busting all browser caches.
     private static readonly string _resourceVersion = ComputeResourceVersion();
 
-    private static string GetShellVer()
+    private static string GetShellVersion()
     {
         var v = typeof(ContentReference).Assembly.GetName().Version!;
         return $"{v.Major}.{v.Minor}.{v.Build}";
@@ -129,11 +129,11 @@ public sealed class OptiLanguageMasterAdminController : Controller
         // The cultures come from the current request and feed the navigation element's data
         // attributes.
         var uiCulture = CultureInfo.CurrentUICulture;
-        var curCulture = CultureInfo.CurrentCulture;
+        var culture = CultureInfo.CurrentCulture;
 
         // CMS client resources are static files under the CMS installation's ClientResources folder,
         // which is mounted at the site root under Optimizely/Shell/<version>.
-        var cmsStaticBase = "/Optimizely/Shell/" + _shellVer;
+        var cmsStaticBase = "/Optimizely/Shell/" + _shellVersion;
 
         // The string is a raw interpolated literal, so each {name} is a substitution; the page's
         // CSS and JS both come from the Resource action and carry the same ?v= hash.
@@ -152,8 +152,8 @@ public sealed class OptiLanguageMasterAdminController : Controller
               <div class="epi-navigation epi-navigation-container epi-navigationContainer"
                    data-epi-antiforgery-form-field-name="__RequestVerificationToken"
                    data-epi-antiforgery-header-name="RequestVerificationToken"
-                   data-epi-content-language="{curCulture.TwoLetterISOLanguageName}"
-                   data-epi-current-culture="{curCulture.Name}"
+                   data-epi-content-language="{culture.TwoLetterISOLanguageName}"
+                   data-epi-current-culture="{culture.Name}"
                    data-epi-current-ui-culture="{uiCulture.TwoLetterISOLanguageName}"
                    data-epi-parent-product=""
                    data-epi-product-id="global_cms"

@@ -146,7 +146,7 @@ public sealed class ProjectsController : ControllerBase
                     translationStatus[key] =
                         _contentRepository.TryGet<IContent>(
                             new ContentReference(item.ContentId),
-                            new EPiServer.Core.LanguageSelector(item.TargetLanguage),
+                            new LanguageSelector(item.TargetLanguage),
                             out var translatedContent)
                         && translatedContent is ILocalizable localizable
                         && localizable.Language.Name.Equals(item.TargetLanguage, StringComparison.OrdinalIgnoreCase);
@@ -167,9 +167,9 @@ public sealed class ProjectsController : ControllerBase
         var resolvedProviders = new Dictionary<(string Src, string Tgt), string>();
         foreach (var item in items)
         {
-            var k = (item.SourceLanguage, item.TargetLanguage);
-            if (!resolvedProviders.ContainsKey(k))
-                resolvedProviders[k] = RoutingRuleEvaluator.Resolve(rules, enabled, item.SourceLanguage, item.TargetLanguage);
+            var pair = (item.SourceLanguage, item.TargetLanguage);
+            if (!resolvedProviders.ContainsKey(pair))
+                resolvedProviders[pair] = RoutingRuleEvaluator.Resolve(rules, enabled, item.SourceLanguage, item.TargetLanguage);
         }
 
         return Ok(ToDetailDto(project, items, enrichment, translationStatus, resolvedProviders));
@@ -279,7 +279,7 @@ public sealed class ProjectsController : ControllerBase
         // with override de-CH yield two jobs.
         foreach (var group in groupedByPair)
         {
-            var (sourceLang, targetLang, projTgtLang) = group.Key;
+            var (sourceLang, targetLang, providerTargetLang) = group.Key;
             var jobId = Guid.NewGuid();
 
             var jobItems = group.Select(pi =>
@@ -300,7 +300,7 @@ public sealed class ProjectsController : ControllerBase
 
                 // An item's own ProviderId wins. Otherwise routing resolves a provider from the
                 // group's source and target, once per item, since there is no cache here.
-                var provId = pi.ProviderId
+                var providerId = pi.ProviderId
                     ?? RoutingRuleEvaluator.Resolve(rules, enabledProviders, sourceLang, targetLang);
 
                 return new TranslationJobItem
@@ -311,7 +311,7 @@ public sealed class ProjectsController : ControllerBase
                     ContentGuid = contentGuid,
                     ItemName = itemName,
                     PublishState = pi.PublishState,
-                    AssignedProviderId = provId,
+                    AssignedProviderId = providerId,
                     TranslateName = pi.TranslateName,
                     TranslateSlug = pi.TranslateSlug
                 };
@@ -319,8 +319,8 @@ public sealed class ProjectsController : ControllerBase
 
             // Example: project "Spring" with en, de and override de-CH is named "Spring
             // (en→[de-CH]→de)". Without an override it is named "Spring (en→de)".
-            var jobName = projTgtLang is not null
-                ? $"{project.Name} ({sourceLang}→[{projTgtLang}]→{targetLang})"
+            var jobName = providerTargetLang is not null
+                ? $"{project.Name} ({sourceLang}→[{providerTargetLang}]→{targetLang})"
                 : $"{project.Name} ({sourceLang}→{targetLang})";
 
             var job = new TranslationJob
@@ -331,7 +331,7 @@ public sealed class ProjectsController : ControllerBase
                 CreatedAt = DateTime.UtcNow,
                 SourceLanguage = sourceLang,
                 TargetLanguage = targetLang,
-                ProviderTargetLanguage = projTgtLang,
+                ProviderTargetLanguage = providerTargetLang,
                 Status = Core.Enums.TranslationJobStatus.Pending,
                 TotalItems = jobItems.Count
             };
@@ -524,7 +524,7 @@ public sealed class ProjectsController : ControllerBase
                 // The path is split on dots with empty segments dropped, and the second segment is
                 // parsed. For example, ".1.3.57." gives segments 1, 3, 57 and maps to 3. A null
                 // path, a single segment or a non-numeric second segment maps to -1.
-                result[id] = segs is { Length: >= 2 } && int.TryParse(segs[1], out var work) ? work : -1;
+                result[id] = segs is { Length: >= 2 } && int.TryParse(segs[1], out var branchId) ? branchId : -1;
             }
             return result;
         }

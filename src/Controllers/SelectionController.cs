@@ -70,16 +70,16 @@ public sealed class SelectionController : ControllerBase
         // leaves it null. GetInt32 throws if the property is not a JSON number that fits in an
         // int.
         var rootPageParam = query.Criteria.FirstOrDefault(c => c.Id.Equals("root-node", StringComparison.OrdinalIgnoreCase));
-        if (rootPageParam?.Parameters.TryGetProperty("rootContentId", out var ridEl) == true)
+        if (rootPageParam?.Parameters.TryGetProperty("rootContentId", out var rootContentIdElement) == true)
         {
-            var ridVal = ridEl.GetInt32();
-            if (ridVal > 0) rootContentId = ridVal;
+            var rootContentIdValue = rootContentIdElement.GetInt32();
+            if (rootContentIdValue > 0) rootContentId = rootContentIdValue;
         }
 
         var matching = new List<int>();
         var seenBlocks = new HashSet<int>();
         var matchAncestors = new Dictionary<int, List<int>>(); // matchId → ancestor chain
-        var noDebug = new int[] { 0, 0, 0, 0, 0, 0 };
+        var debugCounters = new int[] { 0, 0, 0, 0, 0, 0 };
 
         // Walk all children of the root page, skipping the wastebasket
         var rootPages = _contentRepository
@@ -97,7 +97,7 @@ public sealed class SelectionController : ControllerBase
             {
                 // Each top-level page starts with an empty ancestor path, so a matching top-level
                 // page gets an empty chain.
-                WalkRecursive(rootPage.ContentLink, query, criterionMap, matching, seenBlocks, rootContentId, ct, noDebug, matchAncestors, new List<int>());
+                WalkRecursive(rootPage.ContentLink, query, criterionMap, matching, seenBlocks, rootContentId, ct, debugCounters, matchAncestors, new List<int>());
             }
 
             // Walk catalog content (not in content tree)
@@ -252,9 +252,9 @@ public sealed class SelectionController : ControllerBase
         {
             // ContentFragment type: has ContentLink (ContentReference) property
             if (fragment?.GetType().Name != "ContentFragment") continue;
-            var cl = fragment.GetType().GetProperty("ContentLink")?.GetValue(fragment) as ContentReference;
-            if (cl is not null && cl.ID > 0)
-                yield return cl.ID;
+            var contentLink = fragment.GetType().GetProperty("ContentLink")?.GetValue(fragment) as ContentReference;
+            if (contentLink is not null && contentLink.ID > 0)
+                yield return contentLink.ID;
         }
     }
 
@@ -354,7 +354,7 @@ public sealed class SelectionController : ControllerBase
                 return true;
 
             var contentForCheck = param.Id.Equals("root-node", StringComparison.OrdinalIgnoreCase)
-                ? (IContent)owningPage
+                ? owningPage
                 : block;
 
             var context = new SelectionQueryContext

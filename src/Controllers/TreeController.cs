@@ -49,7 +49,7 @@ public sealed class TreeController : ControllerBase
         // Sites whose StartPage is null or empty are dropped before projection, so every returned
         // entry carries a usable StartPageId; SiteId is the site identifier rendered as a string.
         var sites = _siteDefinitionRepository.List()
-            .Where(s => !(ContentReference.IsNullOrEmpty(s.StartPage)))
+            .Where(s => !ContentReference.IsNullOrEmpty(s.StartPage))
             .Select(s => new SiteInfoDto
             {
                 SiteId = s.Id.ToString(),
